@@ -166,7 +166,7 @@ namespace _4chan.org_Leecher {
             // Determines the folder where the files will be downloaded to.
             if (parentFolder == string.Empty) {
                 DateTime date = DateTime.Now;
-                parentFolder = Directory.GetCurrentDirectory() + "\\";
+                parentFolder = Directory.GetCurrentDirectory() + Path.DirectorySeparatorChar;
                 parentFolder += date.ToString("ddMMyyHHmmss");
                 Match m = Regex.Match(url, "http://[\\w]+\\.4chan\\.org/([\\w]+)/");
                 if (m.Success)
@@ -218,14 +218,14 @@ namespace _4chan.org_Leecher {
                 }
                 string fileName = img.Substring(lastSlash);
                 // Checks if the image already exists
-                if (File.Exists(parentFolder + "\\" + fileName)) {
+                if (File.Exists(parentFolder + Path.DirectorySeparatorChar + fileName)) {
                     Console.WriteLine("Image " + imgNumNow + " was already available.");
                     imgNumNow++;
                     continue;
                 }
                 try {
                     // Passes the URLs to the downloader             
-                    webClient.DownloadFile(img, parentFolder + "\\" + fileName);
+                    webClient.DownloadFile(img, parentFolder + Path.DirectorySeparatorChar + fileName);
                 }
                 catch (WebException e) {
                     Console.WriteLine("Error: " + e.Message);
