@@ -47,6 +47,9 @@ namespace _4chan.org_Leecher {
             catch (WebException) {
                 Console.WriteLine("Thread not found. (" + url + ")");
             }
+            finally {
+                webClient.Dispose();
+            }
 
             // Find all image urls
             MatchCollection results = Regex.Matches(threadTxt, "File(?: : )?<a href=\"(.*?)\" target=\"_blank\">([\\d]+\\.[\\w]+)</a>");
@@ -71,8 +74,11 @@ namespace _4chan.org_Leecher {
                 // A failed board index is passed up to Main, which reports it and exits with -1.
                 throw e;
             }
-            // Determines the category
-            int lastSlash = url.IndexOf("/", 21);
+            finally {
+                webClient.Dispose();
+            }
+            // Determines the category, the first folder after 4chan.org/ whatever the host
+            int lastSlash = url.IndexOf("/", url.IndexOf("4chan.org") + 10);
             if (lastSlash == -1) {
                 throw new ArgumentException("Could not find category!");
             }
@@ -210,7 +216,8 @@ namespace _4chan.org_Leecher {
             // The actual downloading part
             foreach (string img in imageList) {
                 Console.WriteLine("Downloading " + imgNumNow + " of " + imgNumTotal + "...");
-                int lastSlash = img.LastIndexOf("/");
+                // The file name follows the last slash or backslash, so it can't leave the folder
+                int lastSlash = img.LastIndexOfAny(new char[] { '/', '\\' });
                 if (lastSlash == -1) {
                     Console.WriteLine("Error: Could not get filename");
                     imgNumNow++;

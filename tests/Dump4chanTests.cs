@@ -91,6 +91,9 @@ namespace dump4chan.Tests {
         public void RepliesSavesEveryThreadOfOnePage() {
             Assert.Equal(0, run(Page, "pictures", "replies").code);
             Assert.Equal(images("1001", "1002", "1003"), saved("pictures"));
+            // A host longer than img.4chan.org finds the same board
+            Assert.Equal(0, run("http://boards.4chan.org/b/imgboard.html", "boards", "replies").code);
+            Assert.Equal(images("1001", "1002", "1003"), saved("boards"));
         }
 
         [Fact]
