@@ -190,13 +190,13 @@ namespace _4chan.org_Leecher {
             List<string> imageList;
             try {
                 if (downloadReplies) {
-                    imageList = new List<string>(findBoardImages(url));
+                    imageList = findBoardImages(url);
                 }
                 else if (downloadAll) {
-                    imageList = new List<string>(findAllImages(url));
+                    imageList = findAllImages(url);
                 }
                 else {
-                    imageList = new List<string>(findThreadImages(url));
+                    imageList = findThreadImages(url);
                 }
             }
             catch (WebException e) {
