@@ -101,16 +101,16 @@ namespace _4chan.org_Leecher {
             // The result that is returned
             List<string> result = new List<string>();
             // Determines the category
-            int category = url.LastIndexOf("/");
-            if (category == -1) {
+            int lastSlash = url.LastIndexOf("/");
+            if (lastSlash == -1) {
                 throw new ArgumentException("Could not find category!");
             }
-            string urlCat = url.Substring(0, category + 1);
+            string category = url.Substring(0, lastSlash + 1);
             // Get all images from the main page as well
-            result.AddRange(findBoardImages(urlCat + "imgboard.html"));
+            result.AddRange(findBoardImages(category + "imgboard.html"));
             // Get images from all pages
             for (int i = 1; i < 11; i++) {
-                result.AddRange(findBoardImages(urlCat + i + ".html"));
+                result.AddRange(findBoardImages(category + i + ".html"));
             }
             return result;
         }
