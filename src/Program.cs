@@ -14,7 +14,7 @@ namespace _4chan.org_Leecher {
         [DllImport("user32.dll")]
         private static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
 
-        private static void hideConsole(bool bVisible) {
+        private static void showConsole(bool bVisible) {
             // The window is located by its title, so this depends on Console.Title being set
             // before the call. If another window has the same title, that window may be the one
             // found.
@@ -167,7 +167,7 @@ namespace _4chan.org_Leecher {
             }
             // Hides the console window
             if (hideWindow) {
-                hideConsole(false);
+                showConsole(false);
             }
             // Determines the folder where the files will be downloaded to.
             if (parentFolder == string.Empty) {
